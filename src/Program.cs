@@ -106,7 +106,7 @@ class Program
                 .ConfigureOptions(options =>
                 {
                     options.MountPoint = mountPoint;
-                    options.Options = DokanOptions.None;
+                    options.Options = DokanOptions.FixedDrive;
                     // 添加调试选项
                     if (config.Debug)
                     {
