@@ -517,11 +517,11 @@ namespace DokanVFS
                     _files[path] = entry;
                     count++;
 
-                    var dir = Path.GetDirectoryName(path);
+                    var dir = GetVirtualParent(path);
                     while (!string.IsNullOrEmpty(dir) && dir != "\\")
                     {
                         _directories.Add(dir);
-                        dir = Path.GetDirectoryName(dir);
+                        dir = GetVirtualParent(dir);
                     }
                 }
 
@@ -828,7 +828,7 @@ namespace DokanVFS
             if (_directories.Contains(fileName))
             {
                 fileInfo.Attributes = FileAttributes.Directory;
-                fileInfo.FileName = Path.GetFileName(fileName);
+                fileInfo.FileName = GetVirtualName(fileName);
                 fileInfo.CreationTime = DateTime.Now;
                 fileInfo.LastAccessTime = DateTime.Now;
                 fileInfo.LastWriteTime = DateTime.Now;
@@ -838,7 +838,7 @@ namespace DokanVFS
             if (_files.TryGetValue(fileName, out var entry))
             {
                 fileInfo.Attributes = FileAttributes.Normal;
-                fileInfo.FileName = Path.GetFileName(fileName);
+                fileInfo.FileName = GetVirtualName(fileName);
                 fileInfo.Length = entry.Size;
                 fileInfo.CreationTime = entry.LastWriteTime;
                 fileInfo.LastAccessTime = entry.LastWriteTime;
@@ -876,10 +876,10 @@ namespace DokanVFS
                 {
                     if (dir == searchPath) continue;
 
-                    var parentDir = Path.GetDirectoryName(dir) ?? "\\";
+                    var parentDir = GetVirtualParent(dir) ?? "\\";
                     if (parentDir.Equals(searchPath, StringComparison.OrdinalIgnoreCase))
                     {
-                        var dirName = Path.GetFileName(dir);
+                        var dirName = GetVirtualName(dir);
                         if (!string.IsNullOrEmpty(dirName) && MatchesSearchPattern(dirName, searchPattern))
                         {
                             files.Add(new FileInformation
@@ -897,11 +897,11 @@ namespace DokanVFS
                 // 列出文件
                 foreach (var file in _files)
                 {
-                    var parentDir = Path.GetDirectoryName(file.Key) ?? "\\";
+                    var parentDir = GetVirtualParent(file.Key) ?? "\\";
                     
                     if (parentDir.Equals(searchPath, StringComparison.OrdinalIgnoreCase))
                     {
-                        var fileNameOnly = Path.GetFileName(file.Key);
+                        var fileNameOnly = GetVirtualName(file.Key);
                         if (MatchesSearchPattern(fileNameOnly, searchPattern))
                         {
                             files.Add(new FileInformation
@@ -925,6 +925,20 @@ namespace DokanVFS
 
             return NtStatus.Success;
         }
+
+        // Virtual paths are split at '\' on every platform; Path takes it for a separator on
+        // Windows alone.
+        private static string? GetVirtualParent(string path)
+        {
+            if (path == "\\")
+            {
+                return null;
+            }
+            var index = path.LastIndexOf('\\');
+            return index <= 0 ? "\\" : path[..index];
+        }
+
+        private static string GetVirtualName(string path) => path[(path.LastIndexOf('\\') + 1)..];
 
         private static bool MatchesSearchPattern(string fileName, string searchPattern)
         {
