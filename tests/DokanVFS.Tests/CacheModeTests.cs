@@ -36,7 +36,7 @@ namespace DokanVFS.Tests
 
             Assert.Equal(0, drive.Interrupt());
             Assert.Contains("虚拟磁盘已卸载", File.ReadAllText(Directory.GetFiles(drive.Work, "dokan_vfs*.log").Single()));
-            Assert.DoesNotContain($" {drive.X} ", File.ReadAllText("/proc/self/mountinfo"));
+            Assert.False(drive.IsMounted);
         }
     }
 }

@@ -21,6 +21,7 @@ namespace DokanVFS.Tests
         public string Work => Path.Combine(Root, "work");
         public string X => Path.Combine(MountRoot, "X");
         public string Output { get { lock (_output) return _output.ToString(); } }
+        public bool IsMounted => File.ReadAllText("/proc/self/mountinfo").Contains($" {X} ");
 
         public Drive()
         {
@@ -63,7 +64,7 @@ namespace DokanVFS.Tests
         public void Mount(string? stdin = null, Dictionary<string, string>? environment = null, params string[] args)
         {
             Start(stdin, environment, args);
-            Until(() => File.ReadAllText("/proc/self/mountinfo").Contains($" {X} "), "mounted");
+            Until(() => IsMounted, "mounted");
         }
 
         public void Until(Func<bool> condition, string what, int seconds = 20)

@@ -80,7 +80,7 @@ namespace DokanVFS.Tests
             var process = drive.Start(Transfer(Model), null, "-m", "X", "--memory", "--ready-file", Path.Combine(blocker, "ready.txt"));
 
             Assert.True(process.WaitForExit(30000), drive.Output);
-            Assert.DoesNotContain($" {drive.X} ", File.ReadAllText("/proc/self/mountinfo"));
+            Assert.False(drive.IsMounted);
             Assert.Contains("无法写入VFS挂载确认文件", File.ReadAllText(Directory.GetFiles(drive.Work, "dokan_vfs*.log").Single()));
         }
 
