@@ -13,11 +13,13 @@ namespace DokanVFS
     {
         private readonly string _cachePath;
         private readonly bool _debug;
+        private readonly Action<string>? _mountedCallback;
 
-        public CachedModelVFS(string cachePath, bool debug = false)
+        public CachedModelVFS(string cachePath, bool debug = false, Action<string>? mountedCallback = null)
         {
             _cachePath = cachePath;
             _debug = debug;
+            _mountedCallback = mountedCallback;
         }
 
         private string GetCachedPath(string fileName)
@@ -55,6 +57,15 @@ namespace DokanVFS
             if (File.Exists(path))
             {
                 info.IsDirectory = false;
+                // Create and Truncate replace an existing file's content.
+                if (mode == FileMode.Truncate || mode == FileMode.Create)
+                {
+                    if (!ProcessAccessControl.IsWriteAllowed(info.ProcessId))
+                    {
+                        return NtStatus.AccessDenied;
+                    }
+                    File.WriteAllBytes(path, Array.Empty<byte>());
+                }
                 return NtStatus.Success;
             }
 
@@ -263,6 +274,7 @@ namespace DokanVFS
         public NtStatus Mounted(string mountPoint, IDokanFileInfo info)
         {
             Log.Information("虚拟磁盘已挂载: {MountPoint}", mountPoint);
+            _mountedCallback?.Invoke(mountPoint);
             return NtStatus.Success;
         }
 

@@ -54,6 +54,7 @@ namespace DokanVFS
         private readonly string _storagePath;
         private readonly string _overlayPath;
         private readonly bool _debug;
+        private readonly Action<string>? _mountedCallback;
         
         // Key management
         private readonly byte[] _encryptionKey;
@@ -74,14 +75,15 @@ namespace DokanVFS
         // Virtual file system structures
         private readonly Dictionary<string, ModelManifest> _manifests = new();
         private readonly Dictionary<string, (string storageDir, EncryptedFileInfo fileInfo)> _virtualPathMap = new();
-        private readonly Dictionary<string, (HashSet<string> dirs, HashSet<string> files)> _dirStructure = new();
+        private readonly Dictionary<string, (HashSet<string> dirs, HashSet<string> files)> _dirStructure = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, byte[]> _decryptCache = new();
         private readonly object _cacheLock = new();
 
-        public EncryptedModelVFS(string storagePath, bool debug = false)
+        public EncryptedModelVFS(string storagePath, bool debug = false, Action<string>? mountedCallback = null)
         {
             _storagePath = storagePath;
             _debug = debug;
+            _mountedCallback = mountedCallback;
             // The key is derived once at construction using PBKDF2-SHA256 with 100000 iterations.
             // This is slow on purpose, so it is not repeated per file. The 32 bytes give an
             // AES-256 key.
@@ -162,7 +164,7 @@ namespace DokanVFS
                 
                 var virtualPath = currentPath + "\\" + encryptedName;
                 // Keys are lowercased, so file lookups ignore case. The keys in _dirStructure keep
-                // the manifest's casing, so directory lookups are case-sensitive.
+                // the manifest's casing, and its comparer ignores case for directory lookups.
                 _virtualPathMap[virtualPath.ToLowerInvariant()] = (storageDir, fileInfo);
             }
             
@@ -326,6 +328,18 @@ namespace DokanVFS
             if (resolved.HasValue)
             {
                 info.IsDirectory = false;
+                // Create and Truncate replace an existing file's content, so its overlay starts empty.
+                if (mode == FileMode.Truncate || mode == FileMode.Create)
+                {
+                    if (!IsWriteAllowedProcess(info.ProcessId))
+                    {
+                        return NtStatus.AccessDenied;
+                    }
+                    lock (_cacheLock)
+                    {
+                        WriteToOverlay(fileName, Array.Empty<byte>());
+                    }
+                }
                 return NtStatus.Success;
             }
             
@@ -410,16 +424,20 @@ namespace DokanVFS
 
             try
             {
-                // 读取当前数据（从覆盖层或解密）
-                var fileData = ReadFileData(fileName, encryptedPath, fileInfo.OriginalSize);
+                // Each change rewrites the whole file, so changes to one file must not interleave.
+                lock (_cacheLock)
+                {
+                    // 读取当前数据（从覆盖层或解密）
+                    var fileData = ReadFileData(fileName, encryptedPath, fileInfo.OriginalSize);
                 
-                // 扩展数组以容纳新数据
-                var newData = new byte[Math.Max(fileData.Length, (int)offset + buffer.Length)];
-                Array.Copy(fileData, newData, fileData.Length);
-                Array.Copy(buffer, 0, newData, offset, buffer.Length);
+                    // 扩展数组以容纳新数据
+                    var newData = new byte[Math.Max(fileData.Length, (int)offset + buffer.Length)];
+                    Array.Copy(fileData, newData, fileData.Length);
+                    Array.Copy(buffer, 0, newData, offset, buffer.Length);
                 
-                // 保存到覆盖层
-                WriteToOverlay(fileName, newData);
+                    // 保存到覆盖层
+                    WriteToOverlay(fileName, newData);
+                }
                 
                 // The whole buffer is reported as written, since it was copied in full.
                 bytesWritten = buffer.Length;
@@ -505,6 +523,7 @@ namespace DokanVFS
                 // Each loaded model appears as a top-level folder.
                 foreach (var (modelDirName, _) in _manifests)
                 {
+                    if (!DokanHelper.DokanIsNameInExpression(searchPattern, modelDirName, true)) continue;
                     files.Add(new FileInformation
                     {
                         FileName = modelDirName,
@@ -520,6 +539,7 @@ namespace DokanVFS
             {
                 foreach (var dir in contents.dirs)
                 {
+                    if (!DokanHelper.DokanIsNameInExpression(searchPattern, dir, true)) continue;
                     files.Add(new FileInformation
                     {
                         FileName = dir,
@@ -530,13 +550,15 @@ namespace DokanVFS
                 foreach (var file in contents.files)
                 {
                     var fullPath = normalizedPath + "\\" + file;
+                    if (!DokanHelper.DokanIsNameInExpression(searchPattern, file, true)) continue;
                     if (_virtualPathMap.TryGetValue(fullPath.ToLowerInvariant(), out var entry))
                     {
                         files.Add(new FileInformation
                         {
                             FileName = file,
-                            Attributes = FileAttributes.ReadOnly | FileAttributes.Archive,
-                            Length = entry.fileInfo.OriginalSize
+                            // As in GetFileInformation: writable, and the overlay's size once changed.
+                            Attributes = FileAttributes.Archive,
+                            Length = HasOverlayFile(fullPath) ? new FileInfo(GetOverlayFilePath(fullPath)).Length : entry.fileInfo.OriginalSize
                         });
                     }
                 }
@@ -586,18 +608,21 @@ namespace DokanVFS
 
             try
             {
-                // 读取当前数据
-                var currentData = ReadFileData(fileName, encryptedPath, fileInfo.OriginalSize);
+                lock (_cacheLock)
+                {
+                    // 读取当前数据
+                    var currentData = ReadFileData(fileName, encryptedPath, fileInfo.OriginalSize);
                 
-                // 调整大小
-                var newData = new byte[length];
-                // Shrinking truncates the data, and growing pads it with zeros. For example, going
-                // from 100 bytes to 150 keeps 100 and adds 50 zero bytes.
-                var copyLen = Math.Min(currentData.Length, (int)length);
-                Array.Copy(currentData, newData, copyLen);
+                    // 调整大小
+                    var newData = new byte[length];
+                    // Shrinking truncates the data, and growing pads it with zeros. For example, going
+                    // from 100 bytes to 150 keeps 100 and adds 50 zero bytes.
+                    var copyLen = Math.Min(currentData.Length, (int)length);
+                    Array.Copy(currentData, newData, copyLen);
                 
-                // 保存到覆盖层
-                WriteToOverlay(fileName, newData);
+                    // 保存到覆盖层
+                    WriteToOverlay(fileName, newData);
+                }
                 
                 return NtStatus.Success;
             }
@@ -665,6 +690,7 @@ namespace DokanVFS
         public NtStatus Mounted(string mountPoint, IDokanFileInfo info)
         {
             Log.Information("虚拟磁盘已挂载: {MountPoint}", mountPoint);
+            _mountedCallback?.Invoke(mountPoint);
             return NtStatus.Success;
         }
 

@@ -536,7 +536,8 @@ namespace DokanVFS
                 Log.Information("VFS内存缓存: {CachedMb}MB", _memoryCachedBytes / 1024 / 1024);
 
                 // 如果没有任何源文件被加入，会话资产已无消费者。
-                if (sourceCount == 0)
+                // Only a root the VFS owns, and that serves no earlier entry, is its to delete.
+                if (sourceCount == 0 && data.CleanupOwnedByVfs && !_payloadRoots.Contains(data.PayloadRoot))
                 {
                     CleanupPayloadRoot(data.PayloadRoot);
                 }
@@ -746,9 +747,13 @@ namespace DokanVFS
                 return NtStatus.AccessDenied;
             }
 
-            if (!_files.TryGetValue(fileName, out var entry))
+            VfsFileEntry? entry;
+            lock (_lock)
             {
-                return NtStatus.ObjectNameNotFound;
+                if (!_files.TryGetValue(fileName, out entry))
+                {
+                    return NtStatus.ObjectNameNotFound;
+                }
             }
 
             if (offset < 0 || offset >= entry.Size)
@@ -825,25 +830,28 @@ namespace DokanVFS
                 return NtStatus.Success;
             }
 
-            if (_directories.Contains(fileName))
+            lock (_lock)
             {
-                fileInfo.Attributes = FileAttributes.Directory;
-                fileInfo.FileName = GetVirtualName(fileName);
-                fileInfo.CreationTime = DateTime.Now;
-                fileInfo.LastAccessTime = DateTime.Now;
-                fileInfo.LastWriteTime = DateTime.Now;
-                return NtStatus.Success;
-            }
+                if (_directories.Contains(fileName))
+                {
+                    fileInfo.Attributes = FileAttributes.Directory;
+                    fileInfo.FileName = GetVirtualName(fileName);
+                    fileInfo.CreationTime = DateTime.Now;
+                    fileInfo.LastAccessTime = DateTime.Now;
+                    fileInfo.LastWriteTime = DateTime.Now;
+                    return NtStatus.Success;
+                }
 
-            if (_files.TryGetValue(fileName, out var entry))
-            {
-                fileInfo.Attributes = FileAttributes.Normal;
-                fileInfo.FileName = GetVirtualName(fileName);
-                fileInfo.Length = entry.Size;
-                fileInfo.CreationTime = entry.LastWriteTime;
-                fileInfo.LastAccessTime = entry.LastWriteTime;
-                fileInfo.LastWriteTime = entry.LastWriteTime;
-                return NtStatus.Success;
+                if (_files.TryGetValue(fileName, out var entry))
+                {
+                    fileInfo.Attributes = FileAttributes.Normal;
+                    fileInfo.FileName = GetVirtualName(fileName);
+                    fileInfo.Length = entry.Size;
+                    fileInfo.CreationTime = entry.LastWriteTime;
+                    fileInfo.LastAccessTime = entry.LastWriteTime;
+                    fileInfo.LastWriteTime = entry.LastWriteTime;
+                    return NtStatus.Success;
+                }
             }
 
             return NtStatus.ObjectNameNotFound;
@@ -1025,6 +1033,14 @@ namespace DokanVFS
             {
                 return NtStatus.AccessDenied;
             }
+            // An allocation at or above the current size reserves space and leaves the data as it is.
+            lock (_lock)
+            {
+                if (_files.TryGetValue(fileName, out var entry) && length >= entry.Size)
+                {
+                    return NtStatus.Success;
+                }
+            }
             return SetEndOfFile(fileName, length, info);
         }
 
@@ -1042,7 +1058,11 @@ namespace DokanVFS
             out long totalNumberOfFreeBytes, IDokanFileInfo info)
         {
             totalNumberOfBytes = 512L * 1024 * 1024 * 1000; // 512GB 虚拟空间
-            long usedSpace = _files.Values.Sum(f => f.Size);
+            long usedSpace;
+            lock (_lock)
+            {
+                usedSpace = _files.Values.Sum(f => f.Size);
+            }
             freeBytesAvailable = totalNumberOfBytes - usedSpace;
             totalNumberOfFreeBytes = freeBytesAvailable;
             return NtStatus.Success;

@@ -76,7 +76,7 @@ class Program
                     Environment.Exit(1);
                 }
                 Log.Information("缓存目录: {CachePath}", config.CachePath);
-                vfs = new CachedModelVFS(config.CachePath, config.Debug);
+                vfs = new CachedModelVFS(config.CachePath, config.Debug, mountPoint => WriteMountReadyFile(config.ReadyFile, mountPoint));
             }
             else
             {
@@ -88,7 +88,7 @@ class Program
                     Environment.Exit(1);
                 }
                 Log.Information("加密存储: {StoragePath}", config.StoragePath);
-                vfs = new EncryptedModelVFS(config.StoragePath, config.Debug);
+                vfs = new EncryptedModelVFS(config.StoragePath, config.Debug, mountPoint => WriteMountReadyFile(config.ReadyFile, mountPoint));
             }
 
             Log.Information("正在挂载虚拟磁盘 {MountPoint}:...", config.MountPoint);

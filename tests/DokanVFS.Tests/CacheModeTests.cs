@@ -19,7 +19,10 @@ namespace DokanVFS.Tests
             };
             foreach (var (path, data) in files) File.WriteAllBytes(Path.Combine(cache, path), data);
 
-            drive.Mount(null, null, "-m", "X", "-c", cache);
+            var ready = Path.Combine(drive.Work, "ready.txt");
+            drive.Mount(null, null, "-m", "X", "-c", cache, "--ready-file", ready);
+            drive.Until(() => File.Exists(ready), "ready");
+            Assert.Equal(drive.X, File.ReadAllText(ready));
 
             Assert.Equal(new[] { "ModelA", "readme.txt" }, Directory.GetFileSystemEntries(drive.X).Select(Path.GetFileName).Order());
             Assert.Equal(new[] { "model.moc3", "textures" }, Directory.GetFileSystemEntries(Path.Combine(drive.X, "ModelA")).Select(Path.GetFileName).Order());
@@ -29,6 +32,9 @@ namespace DokanVFS.Tests
             using (var stream = new FileStream(Path.Combine(drive.X, "readme.txt"), FileMode.Open, FileAccess.Write))
                 stream.Write(Encoding.UTF8.GetBytes("TOP"));
             Assert.Equal("TOP level", File.ReadAllText(Path.Combine(cache, "readme.txt")));
+            // A shell's '>' opens with O_TRUNC, which replaces the content.
+            Assert.Equal(0, drive.RunAsVts("printf new > \"$1\"", Path.Combine(drive.X, "readme.txt")).Code);
+            Assert.Equal("new", File.ReadAllText(Path.Combine(cache, "readme.txt")));
 
             var (code, output) = Drive.Run("cat", Path.Combine(drive.X, "readme.txt"));
             Assert.NotEqual(0, code);

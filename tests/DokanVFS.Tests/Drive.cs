@@ -98,6 +98,14 @@ namespace DokanVFS.Tests
             return (process.ExitCode, output);
         }
 
+        /// <summary>Runs a shell script in a process named VTube Studio, which is not the launcher.</summary>
+        public (int Code, string Output) RunAsVts(string script, params string[] args)
+        {
+            var vts = Path.Combine(Root, "VTube Studio");
+            if (!File.Exists(vts)) File.Copy("/bin/sh", vts);
+            return Run(vts, ["-c", script, "sh", .. args]);
+        }
+
         public void Dispose()
         {
             if (_process is { HasExited: false }) _process.Kill();

@@ -37,7 +37,10 @@ namespace DokanVFS.Tests
             WriteModel(storage, "ModelB", new() { ["b.model3.json"] = Encoding.UTF8.GetBytes("{\"Version\":3}") });
             var encrypted = File.ReadAllBytes(Path.Combine(storage, "ModelB", "b.model3.json.enc"));
 
-            drive.Mount(null, null, "-m", "X", "-s", storage);
+            var ready = Path.Combine(drive.Work, "ready.txt");
+            drive.Mount(null, null, "-m", "X", "-s", storage, "--ready-file", ready);
+            drive.Until(() => File.Exists(ready), "ready");
+            Assert.Equal(drive.X, File.ReadAllText(ready));
 
             Assert.Equal(new[] { "ModelA", "ModelB" }, Directory.GetDirectories(drive.X).Select(Path.GetFileName).Order());
             Assert.Equal(new[] { "model.moc3", "textures" }, Directory.GetFileSystemEntries(Path.Combine(drive.X, "ModelA")).Select(Path.GetFileName).Order());
@@ -50,6 +53,8 @@ namespace DokanVFS.Tests
             Assert.Equal("{\"Version\":4}", File.ReadAllText(model));
             Assert.Equal("{\"Version\":4}", File.ReadAllText(Path.Combine(drive.Work, "overlay_data", "ModelB_b.model3.json")));
             Assert.Equal(encrypted, File.ReadAllBytes(Path.Combine(storage, "ModelB", "b.model3.json.enc")));
+            Assert.Equal(0, drive.RunAsVts("printf {} > \"$1\"", model).Code);
+            Assert.Equal("{}", File.ReadAllText(model));
 
             Assert.Equal(0, drive.Interrupt());
         }

@@ -117,6 +117,12 @@ namespace DokanVFS.Tests
             ack = Request(drive, updates, "2", "{\"ModelName\":\"M\",\"Files\":null}");
             Assert.False(ack.GetProperty("Success").GetBoolean());
             Assert.Equal("invalid_request", ack.GetProperty("Code").GetString());
+
+            // A payload root that the VFS does not own is left alone.
+            var payload = Directory.CreateDirectory(Path.Combine(drive.Work, "payload")).FullName;
+            ack = Request(drive, updates, "3", new { ModelName = "M", PayloadRoot = payload, Files = new[] { new { Path = "ModelC/d.moc3", Data = "aGk=" } } });
+            Assert.True(ack.GetProperty("Success").GetBoolean());
+            Assert.True(Directory.Exists(payload));
             Assert.Equal(0, drive.Interrupt());
         }
 
@@ -184,6 +190,11 @@ namespace DokanVFS.Tests
                 stream.Write(Encoding.UTF8.GetBytes("MOC"));
             Assert.Equal("MOC bytes", File.ReadAllText(OnDrive(drive, "ModelA/model.moc3")));
             Assert.Equal("moc bytes", File.ReadAllText(Path.Combine(payload, "model.moc3")));
+
+            // An inline-only hot add that names the same root leaves it to the files it serves.
+            Request(drive, Path.Combine(drive.Temp, "DokanVFS_updates"), "1",
+                new { ModelName = "M", PayloadRoot = payload, CleanupOwnedByVfs = true, Files = new[] { new { Path = "ModelC/d.moc3", Data = "aGk=" } } });
+            Assert.Equal("TEXTURE bytes", File.ReadAllText(OnDrive(drive, "ModelA/textures/t0.png")));
 
             Assert.Equal(0, drive.Interrupt());
             Assert.False(Directory.Exists(payload));
