@@ -549,16 +549,17 @@ namespace DokanVFS
                 
                 foreach (var file in contents.files)
                 {
-                    var fullPath = normalizedPath + "\\" + file;
                     if (!DokanHelper.DokanIsNameInExpression(searchPattern, file, true)) continue;
+                    var fullPath = normalizedPath + "\\" + file;
                     if (_virtualPathMap.TryGetValue(fullPath.ToLowerInvariant(), out var entry))
                     {
+                        var overlay = new FileInfo(GetOverlayFilePath(fullPath));
                         files.Add(new FileInformation
                         {
                             FileName = file,
                             // As in GetFileInformation: writable, and the overlay's size once changed.
                             Attributes = FileAttributes.Archive,
-                            Length = HasOverlayFile(fullPath) ? new FileInfo(GetOverlayFilePath(fullPath)).Length : entry.fileInfo.OriginalSize
+                            Length = overlay.Exists ? overlay.Length : entry.fileInfo.OriginalSize
                         });
                     }
                 }
