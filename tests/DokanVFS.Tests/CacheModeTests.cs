@@ -19,10 +19,7 @@ namespace DokanVFS.Tests
             };
             foreach (var (path, data) in files) File.WriteAllBytes(Path.Combine(cache, path), data);
 
-            var ready = Path.Combine(drive.Work, "ready.txt");
-            drive.Mount(null, null, "-m", "X", "-c", cache, "--ready-file", ready);
-            drive.Until(() => File.Exists(ready), "ready");
-            Assert.Equal(drive.X, File.ReadAllText(ready));
+            drive.StartReady(null, "-m", "X", "-c", cache);
 
             Assert.Equal(new[] { "ModelA", "readme.txt" }, Directory.GetFileSystemEntries(drive.X).Select(Path.GetFileName).Order());
             Assert.Equal(new[] { "model.moc3", "textures" }, Directory.GetFileSystemEntries(Path.Combine(drive.X, "ModelA")).Select(Path.GetFileName).Order());

@@ -60,11 +60,13 @@ namespace DokanVFS.Tests
             return _process;
         }
 
-        /// <summary>Starts the program and waits until the drive shows in the mount table.</summary>
-        public void Mount(string? stdin = null, Dictionary<string, string>? environment = null, params string[] args)
+        /// <summary>Starts the program with a ready file and waits until the file names the drive.</summary>
+        public void StartReady(string? stdin, params string[] args)
         {
-            Start(stdin, environment, args);
-            Until(() => IsMounted, "mounted");
+            var ready = Path.Combine(Work, "ready.txt");
+            Start(stdin, null, [.. args, "--ready-file", ready]);
+            Until(() => File.Exists(ready), "ready");
+            Assert.Equal(X, File.ReadAllText(ready));
         }
 
         public void Until(Func<bool> condition, string what, int seconds = 20)

@@ -37,10 +37,7 @@ namespace DokanVFS.Tests
             WriteModel(storage, "ModelB", new() { ["b.model3.json"] = Encoding.UTF8.GetBytes("{\"Version\":3}") });
             var encrypted = File.ReadAllBytes(Path.Combine(storage, "ModelB", "b.model3.json.enc"));
 
-            var ready = Path.Combine(drive.Work, "ready.txt");
-            drive.Mount(null, null, "-m", "X", "-s", storage, "--ready-file", ready);
-            drive.Until(() => File.Exists(ready), "ready");
-            Assert.Equal(drive.X, File.ReadAllText(ready));
+            drive.StartReady(null, "-m", "X", "-s", storage);
 
             Assert.Equal(new[] { "ModelA", "ModelB" }, Directory.GetDirectories(drive.X).Select(Path.GetFileName).Order());
             Assert.Equal(new[] { "model.moc3", "textures" }, Directory.GetFileSystemEntries(Path.Combine(drive.X, "ModelA")).Select(Path.GetFileName).Order());

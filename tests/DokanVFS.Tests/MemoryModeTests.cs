@@ -27,10 +27,7 @@ namespace DokanVFS.Tests
         /// <summary>The standard-input job: Model piped in is served once the ready file names the drive.</summary>
         private static void MountFromStandardInput(Drive drive, params string[] args)
         {
-            var ready = Path.Combine(drive.Work, "ready.txt");
-            drive.Start(Transfer(Model), null, ["-m", "X", "--memory", "--ready-file", ready, .. args]);
-            drive.Until(() => File.Exists(ready), "ready");
-            Assert.Equal(drive.X, File.ReadAllText(ready));
+            drive.StartReady(Transfer(Model), ["-m", "X", "--memory", .. args]);
         }
 
         /// <summary>Hands a control file to the running VFS and returns its acknowledgement.</summary>
@@ -49,13 +46,10 @@ namespace DokanVFS.Tests
         {
             using var drive = new Drive();
             var data = Path.Combine(drive.Work, "data.json");
-            var ready = Path.Combine(drive.Work, "ready.txt");
             File.WriteAllText(data, Transfer(Model));
 
-            drive.Start(null, null, "-m", "X", "--memory", "-f", data, "--ready-file", ready);
-            drive.Until(() => File.Exists(ready), "ready");
+            drive.StartReady(null, "-m", "X", "--memory", "-f", data);
 
-            Assert.Equal(drive.X, File.ReadAllText(ready));
             Assert.False(File.Exists(data));
             Assert.Equal(new[] { "ModelA", "ModelB" }, Directory.GetDirectories(drive.X).Select(Path.GetFileName).Order());
             Assert.Equal(new[] { "model.moc3", "textures" }, Directory.GetFileSystemEntries(OnDrive(drive, "ModelA")).Select(Path.GetFileName).Order());
