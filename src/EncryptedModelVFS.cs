@@ -125,10 +125,9 @@ namespace DokanVFS
 
         private void BuildDirectoryStructure(string modelDirName, string storageDir, ModelManifest manifest)
         {
-            var modelDirPath = modelDirName;
-            if (!_dirStructure.ContainsKey(modelDirPath))
+            if (!_dirStructure.ContainsKey(modelDirName))
             {
-                _dirStructure[modelDirPath] = (new HashSet<string>(), new HashSet<string>());
+                _dirStructure[modelDirName] = (new HashSet<string>(), new HashSet<string>());
             }
 
             foreach (var fileInfo in manifest.Files)
@@ -137,7 +136,7 @@ namespace DokanVFS
                 // The name shown in the drive is the encrypted name minus its last extension. For
                 // example, "model.moc3.enc" is listed as "model.moc3", and the directories come
                 // from original_path.
-                var encryptedName = Path.GetFileNameWithoutExtension(fileInfo.EncryptedName);
+                var origName = Path.GetFileNameWithoutExtension(fileInfo.EncryptedName);
                 
                 var parts = origPath.Split('\\');
                 var currentPath = modelDirName;
@@ -160,9 +159,9 @@ namespace DokanVFS
                 {
                     _dirStructure[currentPath] = (new HashSet<string>(), new HashSet<string>());
                 }
-                _dirStructure[currentPath].files.Add(encryptedName);
+                _dirStructure[currentPath].files.Add(origName);
                 
-                var virtualPath = currentPath + "\\" + encryptedName;
+                var virtualPath = currentPath + "\\" + origName;
                 // Keys are lowercased, so file lookups ignore case. The keys in _dirStructure keep
                 // the manifest's casing, and its comparer ignores case for directory lookups.
                 _virtualPathMap[virtualPath.ToLowerInvariant()] = (storageDir, fileInfo);
