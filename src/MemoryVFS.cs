@@ -266,7 +266,7 @@ namespace DokanVFS
                 }
 
                 var staged = new Dictionary<string, (VfsFileEntry Entry, string NewSha256)>(StringComparer.OrdinalIgnoreCase);
-                long totalpayload = 0;
+                long totalPayload = 0;
                 foreach (var item in files)
                 {
                     if (!TryNormalizeConditionalPath(item.Path, out var virtualPath))
@@ -317,8 +317,8 @@ namespace DokanVFS
                         ack.Error = "replace_existing size is invalid";
                         return ack;
                     }
-                    totalpayload += content.Length;
-                    if (totalpayload > 128L * 1024 * 1024)
+                    totalPayload += content.Length;
+                    if (totalPayload > 128L * 1024 * 1024)
                     {
                         ack.Code = "payload_too_large";
                         ack.Error = "replace_existing payload exceeds the bounded limit";
